@@ -498,10 +498,9 @@ static class Program {
             // GetRSAPrivateKey returns a key the caller owns and should release promptly
             // (so the token session ends); cert.PrivateKey is the certificate's own object
             // and must NOT be disposed.
-            RSA owned = ownsKey ? rsa : null;
-            if (owned != null) {
+            if (ownsKey) {
                 try {
-                    owned.Dispose();
+                    rsa.Dispose();
                 } catch (Exception) {
                 }
             }
